@@ -5,7 +5,6 @@ using System.Web;
 using System.Data;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.Office.Server.UserProfiles;
 using System.Security.Policy;
 
@@ -125,7 +124,8 @@ namespace DiscussionRoll.Model
             {
                 Alldt.Merge(tab);
             }
-            Alldt.DefaultView.Sort = "Modified DESC";
+            Alldt.Columns.Add("ModifiedDate", System.Type.GetType("System.DateTime"), "Convert(Modified, 'System.DateTime')");
+            Alldt.DefaultView.Sort = "ModifiedDate DESC";
             Alldt = Alldt.DefaultView.ToTable();
             DataTable dTable = Alldt.Clone();
             if (Alldt.Rows.Count < postnum)

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
 using System.Web;
 using DiscussionRoll.View;
