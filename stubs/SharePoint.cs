@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPListTemplateType { GenericList = 100, Announcements = 104, DiscussionBoard = 108 }
+    public enum SPListTemplateType { Announcements = 104, DiscussionBoard = 108 }
 
     [Flags]
     public enum SPBasePermissions : long { EditListItems = 0x4, DeleteListItems = 0x8, ViewPages = 0x20000 }
