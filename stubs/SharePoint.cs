@@ -22,7 +22,7 @@ namespace Microsoft.SharePoint
     // The stand-in's content database and signed-in user (the data file's currentUser until set otherwise).
     public static class SPStandIn
     {
-        public static string DataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "content.xml");
+        static readonly string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "content.xml");
         public static string CurrentLogin;
         static SPSite site;
 
@@ -39,7 +39,7 @@ namespace Microsoft.SharePoint
         // Reads the data file anew, dropping the changes made since.
         public static void Reset()
         {
-            XElement data = XElement.Load(DataFile);
+            XElement data = XElement.Load(dataFile);
             CurrentLogin = (string)data.Attribute("currentUser");
             site = new SPSite(data);
         }

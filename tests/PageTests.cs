@@ -93,12 +93,12 @@ namespace DiscussionRoll.Tests
         }
 
         // what the tool pane posts with OK: its text fields, checked boxes and the board check boxes checked
-        Dictionary<string, string> ToolPane(string postNum, string wordNum, bool showPicture, params string[] boards)
+        static Dictionary<string, string> ToolPane(string pane, string postNum, string wordNum, bool showPicture, params string[] boards)
         {
             Dictionary<string, string> fields = new Dictionary<string, string> { { "PostNum", postNum }, { "WordNum", wordNum }, { "ok", "OK" } };
             if (showPicture)
                 fields["ShowPicture"] = "on";
-            foreach (Match box in Regex.Matches(Get("?ToolPaneView=2"), "type=\"checkbox\" name=\"([^\"]*\\$\\d+)\"[^>]* value=\"([^\"]*)\""))
+            foreach (Match box in Regex.Matches(pane, "type=\"checkbox\" name=\"([^\"]*\\$\\d+)\"[^>]* value=\"([^\"]*)\""))
                 if (boards.Contains(box.Groups[2].Value))
                     fields[box.Groups[1].Value] = box.Groups[2].Value;
             return fields;
@@ -112,7 +112,8 @@ namespace DiscussionRoll.Tests
             Assert.Contains("<img src=\"/_layouts/images/alice.png\"", page);
             Assert.Contains("<a href='http://my/personal/alice/'><span id=\"DiscussionRollWP1_ctl00_repeater_ctl00_lblPostedBy_0\">Alice Martin</span>", page);
 
-            Assert.Equal(HttpStatusCode.Redirect, Post(Get("?ToolPaneView=2"), "?ToolPaneView=2", ToolPane("10", "8", false, "Team Discussion", "Help Desk")).StatusCode);
+            string pane = Get("?ToolPaneView=2");
+            Assert.Equal(HttpStatusCode.Redirect, Post(pane, "?ToolPaneView=2", ToolPane(pane, "10", "8", false, "Team Discussion", "Help Desk")).StatusCode);
             page = Get("");
             List<DateTime> modified = Posts(page).Select(p => DateTime.ParseExact(p[2], "MM/dd/yyyy HH:mm:ss", null)).ToList();
             Assert.Equal(9, modified.Count);
@@ -127,7 +128,7 @@ namespace DiscussionRoll.Tests
             string pane = Get("?ToolPaneView=2");
             Assert.Equal(new[] { "Team Discussion", "Help Desk" }, Regex.Matches(pane, "type=\"checkbox\" name=\"[^\"]*\\$\\d+\" value=\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value));
 
-            Assert.Equal(HttpStatusCode.Redirect, Post(pane, "?ToolPaneView=2", ToolPane("5", "50", true, "Help Desk")).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, Post(pane, "?ToolPaneView=2", ToolPane(pane, "5", "50", true, "Help Desk")).StatusCode);
             Assert.Equal(new[] { "Help Desk", "Help Desk" }, Posts(Get("")).Select(p => p[1]));
             pane = Get("?ToolPaneView=2");
             Assert.Contains("checked=\"checked\" value=\"Help Desk\"", pane);

@@ -8,7 +8,7 @@
      kept in memory for the life of the site. --%>
 <script runat="server">
     readonly DiscussionRollWP part = new DiscussionRollWP { ID = "DiscussionRollWP1", Title = "Discussion Roll" };
-    EditorPartCollection editorParts = new EditorPartCollection();
+    EditorPartCollection editorParts;
 
     PropertyInfo[] Properties<T>() where T : Attribute
     {
@@ -41,14 +41,14 @@
         }
         foreach (PropertyInfo p in Properties<WebBrowsableAttribute>())
         {
+            if (p.PropertyType != typeof(string) && p.PropertyType != typeof(bool))
+                continue;
             WebDisplayNameAttribute name = (WebDisplayNameAttribute)Attribute.GetCustomAttribute(p, typeof(WebDisplayNameAttribute));
+            fields.Controls.Add(new Label { Text = name.DisplayName, AssociatedControlID = p.Name });
             if (p.PropertyType == typeof(string))
                 fields.Controls.Add(new TextBox { ID = p.Name, Text = (string)p.GetValue(part, null) });
-            else if (p.PropertyType == typeof(bool))
-                fields.Controls.Add(new CheckBox { ID = p.Name, Checked = (bool)p.GetValue(part, null) });
             else
-                continue;
-            fields.Controls.AddAt(fields.Controls.Count - 1, new Label { Text = name.DisplayName, AssociatedControlID = p.Name });
+                fields.Controls.Add(new CheckBox { ID = p.Name, Checked = (bool)p.GetValue(part, null) });
             fields.Controls.Add(new LiteralControl("<br />"));
         }
     }
