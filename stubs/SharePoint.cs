@@ -19,11 +19,13 @@ namespace Microsoft.SharePoint
         public SPException(string message) : base(message) { }
     }
 
-    // The stand-in's content database and signed-in user (the data file's currentUser until set otherwise).
+    // The stand-in's content database and signed-in user (the data file's currentUser until set otherwise),
+    // and how many webs the object model has opened that nobody has disposed yet.
     public static class SPStandIn
     {
         static readonly string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "content.xml");
         public static string CurrentLogin;
+        public static int OpenWebs;
         static SPSite site;
 
         public static SPSite Site
@@ -41,6 +43,7 @@ namespace Microsoft.SharePoint
         {
             XElement data = XElement.Load(dataFile);
             CurrentLogin = (string)data.Attribute("currentUser");
+            OpenWebs = 0;
             site = new SPSite(data);
         }
     }
@@ -63,11 +66,15 @@ namespace Microsoft.SharePoint
             RootWeb = new SPWeb(this, data.Element("web"));
         }
 
-        public SPWeb OpenWeb() { return RootWeb; }
+        public SPWeb OpenWeb()
+        {
+            SPStandIn.OpenWebs++;
+            return RootWeb;
+        }
         internal SPUser User(string login) { return Users.First(u => u.LoginName == login); }
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         readonly string url;
         readonly Dictionary<string, SPBasePermissions> rights;
@@ -96,8 +103,12 @@ namespace Microsoft.SharePoint
 
         public List<SPWeb> GetSubwebsForCurrentUser()
         {
-            return subwebs.Where(w => w.DoesUserHavePermissions(CurrentUser.LoginName, SPBasePermissions.ViewPages)).ToList();
+            List<SPWeb> opened = subwebs.Where(w => w.DoesUserHavePermissions(CurrentUser.LoginName, SPBasePermissions.ViewPages)).ToList();
+            SPStandIn.OpenWebs += opened.Count;
+            return opened;
         }
+
+        public void Dispose() { SPStandIn.OpenWebs--; }
 
         public bool DoesUserHavePermissions(string login, SPBasePermissions permissions)
         {
@@ -185,7 +196,7 @@ namespace Microsoft.SharePoint
             this.list = list;
             Topic = topic;
             SPUser author = data == null ? list.ParentWeb.CurrentUser : list.ParentWeb.Site.User((string)data.Attribute("author"));
-            this["Editor"] = this["MyEditor"] = author.ID + ";#" + author.LoginName;
+            this["Author"] = this["Editor"] = this["MyEditor"] = author.ID + ";#" + author.LoginName;
             this["Title"] = this["DiscussionTitle"] = topic == null ? (string)data.Attribute("title") : topic["Title"];
             if (data == null)
                 return;

@@ -39,6 +39,7 @@ namespace DiscussionRoll.Tests
             Assert.Equal(new object[] { "Quarterly planning", false, "Team Discussion", "3", "01/05/2026 08:15:00", "/Lists/TeamDiscussion" },
                 new[] { reply["Title"], reply["IsSubject"], reply["ListDiscusName"], reply["ItemChildCount"], reply["Modified"], reply["FileDirRef"] });
             Assert.Equal("http://localhost/Lists/TeamDiscussion/Flat.aspx?RootFolder=Lists/TeamDiscussion/Quarterly planning&FolderCTID=0x012002", reply["FolderCTID"]);
+            Assert.Equal(0, SPStandIn.OpenWebs);
         }
 
         [Fact]
@@ -61,15 +62,16 @@ namespace DiscussionRoll.Tests
         public void BoardListIsDistinctAndOnlyFromViewableWebs()
         {
             Assert.Equal(new[] { "Team Discussion", "Help Desk" }, presenter.DiscussionList());
+            Assert.Equal(0, SPStandIn.OpenWebs);
         }
 
         [Fact]
         public void ReplyShowsAtTheTopOfTheRoll()
         {
-            presenter.ReplyDiscussion("/projects/Lists/TeamDiscussion", 1, "Line one\r\nline two");
+            presenter.ReplyDiscussion("/projects/Lists/TeamDiscussion", 1, "Line one\r\n\r\nline two");
 
             DataRow top = Roll(1, "Team Discussion")[0];
-            Assert.Equal(new object[] { "Line one<br />line two", "Kick-off", "Alice Martin", "2" },
+            Assert.Equal(new object[] { "Line one<br /><br />line two", "Kick-off", "Alice Martin", "2" },
                 new[] { top["Body"], top["Title"], top["Editor"], top["ItemChildCount"] });
         }
 
@@ -78,11 +80,13 @@ namespace DiscussionRoll.Tests
         {
             presenter.UpdateReply("/Lists/TeamDiscussion", 2, 3, "Edited", "Bob Lee");
             SPStandIn.CurrentLogin = "contoso\\bob";
-            presenter.UpdateReply("/Lists/TeamDiscussion", 2, 4, "Changed by Bob", "User Not Found");
+            presenter.UpdateReply("/Lists/TeamDiscussion", 2, 4, "Changed by Bob", "contoso\\bob");
+            presenter.UpdateReply("/Lists/HelpDesk", 1, 2, "Fixed: the tray.", "Bob Lee");
 
             DataRow[] rows = Roll(10, "Team Discussion");
             Assert.Equal("Edited", Reply(rows, "3")["Body"]);
             Assert.Equal("Risks are in the shared folder.", Reply(rows, "4")["Body"]);
+            Assert.Equal("Fixed: the tray.", Reply(Roll(10, "Help Desk"), "2")["Body"]);
         }
 
         [Fact]

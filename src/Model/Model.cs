@@ -104,6 +104,8 @@ namespace DiscussionRoll.Model
                     }
                 }
             }
+            Webs.Remove(SPContext.Current.Site.RootWeb);
+            Webs.ForEach(web => web.Dispose());
 
             DataTable Alldt = new DataTable();  //create datatable
             Alldt.Columns.Add("Title", System.Type.GetType("System.String"));
@@ -164,6 +166,8 @@ namespace DiscussionRoll.Model
                     }
                 }
             }
+            Webs.Remove(SPContext.Current.Site.RootWeb);
+            Webs.ForEach(web => web.Dispose());
             return listdiscussionboard.Distinct().ToList();
         }
 
@@ -294,7 +298,7 @@ namespace DiscussionRoll.Model
             string loginName = spWeb.CurrentUser.LoginName;
             try
             {
-                if (spWeb.DoesUserHavePermissions(loginName, SPBasePermissions.EditListItems) || nameEditor == loginName)
+                if (spWeb.DoesUserHavePermissions(loginName, SPBasePermissions.EditListItems) || spWeb.GetList(fileDirRef).GetItemById(idReply)["Author"].ToString().Split('#')[1] == loginName)
                 {
                     SPList spList = spWeb.GetList(fileDirRef);
                     SPListItem spListItem = spList.GetItemById(idSubject);

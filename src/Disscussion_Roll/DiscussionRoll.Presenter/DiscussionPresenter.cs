@@ -71,7 +71,7 @@ namespace DiscussionRoll.Presenter
                     strTemp = strTemp.Replace("<p>", "");
                     strTemp = strTemp.Replace("</p>", "");
                     // Remove <br /> in the end of body
-                    if (strTemp.Contains("<br /><br />") == true)
+                    if (strTemp.EndsWith("<br /><br />") == true)
                         strTemp = strTemp.Substring(0, strTemp.LastIndexOf("<br /><br />"));
                 }
             }
