@@ -20,7 +20,7 @@ namespace Microsoft.SharePoint
     }
 
     // The stand-in's content database and signed-in user (the data file's currentUser until set otherwise),
-    // and how many webs the object model has opened that nobody has disposed yet.
+    // and how many subwebs GetSubwebsForCurrentUser has opened that nobody has disposed yet.
     public static class SPStandIn
     {
         static readonly string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "content.xml");
@@ -66,11 +66,7 @@ namespace Microsoft.SharePoint
             RootWeb = new SPWeb(this, data.Element("web"));
         }
 
-        public SPWeb OpenWeb()
-        {
-            SPStandIn.OpenWebs++;
-            return RootWeb;
-        }
+        public SPWeb OpenWeb() { return RootWeb; }
         internal SPUser User(string login) { return Users.First(u => u.LoginName == login); }
     }
 
