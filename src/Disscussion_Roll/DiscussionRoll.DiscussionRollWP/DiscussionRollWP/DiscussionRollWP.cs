@@ -37,15 +37,14 @@ namespace DiscussionRoll.DiscussionRollWP
             ArrayList editorParts = new ArrayList();
 
             // an editor part to filter the list of discussion boards
-            DiscussionEditorWP editorPart2 = new DiscussionEditorWP();
-            editorPart2.Title = "Disscusion Lists";
-            editorPart2.ID = this.ID + "_editorPart1";
-            editorPart2.ToolTip = "Disscusion Lists";
+            DiscussionEditorWP editorPart = new DiscussionEditorWP();
+            editorPart.Title = "Disscusion Lists";
+            editorPart.ID = this.ID + "_editorPart1";
+            editorPart.ToolTip = "Disscusion Lists";
 
-            editorParts.Add(editorPart2);
+            editorParts.Add(editorPart);
 
-            EditorPartCollection ecoll = new EditorPartCollection(editorParts);
-            return ecoll;
+            return new EditorPartCollection(editorParts);
         }
 
         [System.ComponentModel.Category("DiscussionRoll Properties")]
@@ -175,11 +174,11 @@ namespace DiscussionRoll.DiscussionRollWP
                 this.EnsureChildControls();
 
                 // Obtain a reference to the current Web Part instance.
-                DiscussionRollWP  ScheduleWP = WebPartToEdit as DiscussionRollWP;
+                DiscussionRollWP  discussionWP = WebPartToEdit as DiscussionRollWP;
                
-                if (ScheduleWP != null && ScheduleWP.DisList != null)
+                if (discussionWP != null && discussionWP.DisList != null)
                 {
-                    foreach (string l in ScheduleWP.DisList)
+                    foreach (string l in discussionWP.DisList)
                     {
                         ListItem item = ckList.Items.FindByValue(l);
                         if (item != null)
