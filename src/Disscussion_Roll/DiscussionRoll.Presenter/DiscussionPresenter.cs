@@ -30,14 +30,12 @@ namespace DiscussionRoll.Presenter
             {
                 dtbTopSubjects = model.GetTopSubjects(postNum,  disList);
                 string body;
-                string strTemp;
                 foreach (DataRow drBody in dtbTopSubjects.Rows)
                 {
                     body = drBody.Field<string>("Body");
                     if (body != "" && body != null)
                     {
-                        strTemp = GetTextFromHTML(body);
-                        drBody.SetField<string>("Body", strTemp);
+                        drBody.SetField<string>("Body", GetTextFromHTML(body));
                     }
                 }
             }
@@ -46,9 +44,7 @@ namespace DiscussionRoll.Presenter
 
         public List<string> DiscussionList()
         {
-            List<string> lstRollBoard;
-            lstRollBoard = model.GetListDiscussionBoard();
-            return lstRollBoard;
+            return model.GetListDiscussionBoard();
         }
         public void Init(string postNum, string wordNum, bool showPicture, List<string> disList)
         {
