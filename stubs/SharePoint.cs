@@ -254,7 +254,6 @@ namespace Microsoft.SharePoint
         internal readonly int ID;
         internal readonly string DisplayName, Picture, PersonalUrl;
         public string LoginName { get; private set; }
-        public SPGroupCollection OwnedGroups { get { return new SPGroupCollection(); } }
 
         internal SPUser(XElement data)
         {
@@ -264,10 +263,6 @@ namespace Microsoft.SharePoint
             Picture = (string)data.Attribute("picture");
             PersonalUrl = (string)data.Attribute("personal");
         }
-    }
-
-    public class SPGroupCollection
-    {
     }
 
     public static class SPSecurity

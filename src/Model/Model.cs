@@ -56,13 +56,13 @@ namespace DiscussionRoll.Model
                                 {
                                     subjectBody = listitem["Body"].ToString();
                                 }
-                                string[] nameEditor = GetUserDetails(listitem["Editor"].ToString()).Split('^');
-                                string subjectEditor = nameEditor[0];
+                                string[] infoUserSubject = GetUserDetails(listitem["Editor"].ToString()).Split('^');
+                                string subjectEditor = infoUserSubject[0];
                                 string subjectModified = DateTime.Parse(listitem["Modified"].ToString()).ToString("MM/dd/yyyy HH:mm:ss");
                                 int subjectComment = int.Parse(listitem["ItemChildCount"].ToString());
                                 string subjectStatus = list.Title;
-                                string subjectPicture = nameEditor[1];
-                                string subjectSiteUrl = nameEditor[2];
+                                string subjectPicture = infoUserSubject[1];
+                                string subjectSiteUrl = infoUserSubject[2];
                                 string subjectFolderCt = "http://" + web.Url.Split('/')[2] + listitem["FileDirRef"].ToString() + "/Flat.aspx?RootFolder=" + listitem["FileDirRef"].ToString().Substring(1) + "/" + listitem.Folder.Name
                                     + "&FolderCTID=" + listitem["ContentTypeId"];
                                 string subjectFolder = listitem["ID"].ToString();
@@ -73,25 +73,25 @@ namespace DiscussionRoll.Model
                                     subjectPicture, subjectSiteUrl, subjectFolderCt, subjectFolder, filedirref, subjectFolder, isSubject); //add rows
 
                                 spqReply.Folder = listitem.Folder;
-                                SPListItemCollection collListItem1 = list.GetItems(spqReply);
-                                if (collListItem1 != null)
+                                SPListItemCollection collReplyItem = list.GetItems(spqReply);
+                                if (collReplyItem != null)
                                 {
-                                    foreach (SPListItem listitem1 in collListItem1)
+                                    foreach (SPListItem replyItem in collReplyItem)
                                     {
-                                        string replyTitle = listitem1["DiscussionTitle"].ToString();
+                                        string replyTitle = replyItem["DiscussionTitle"].ToString();
                                         string replyBody = "";
-                                        if (listitem1["TrimmedBody"] != null)
+                                        if (replyItem["TrimmedBody"] != null)
                                         {
-                                            replyBody = listitem1["TrimmedBody"].ToString();
+                                            replyBody = replyItem["TrimmedBody"].ToString();
                                         }
-                                        string[] infoUserReply = GetUserDetails(listitem1["MyEditor"].ToString()).Split('^');
+                                        string[] infoUserReply = GetUserDetails(replyItem["MyEditor"].ToString()).Split('^');
                                         string replyEditor = infoUserReply[0];
-                                        string replyModified = DateTime.Parse(listitem1["Modified"].ToString()).ToString("MM/dd/yyyy HH:mm:ss");
+                                        string replyModified = DateTime.Parse(replyItem["Modified"].ToString()).ToString("MM/dd/yyyy HH:mm:ss");
                                         string replyStatus = list.Title;
                                         string replyPicture = infoUserReply[1];
                                         string replySiteUrl = infoUserReply[2];
                                         bool reply = false;
-                                        string replyID = listitem1["ID"].ToString();
+                                        string replyID = replyItem["ID"].ToString();
 
                                         dt.Rows.Add(replyTitle, replyBody, replyEditor, replyModified, subjectComment,
                                             replyStatus,
@@ -293,7 +293,6 @@ namespace DiscussionRoll.Model
         {
             SPSite spSite = SPContext.Current.Site;
             SPWeb spWeb = spSite.OpenWeb();
-            SPGroupCollection spGroup = spWeb.CurrentUser.OwnedGroups;
 
             string loginName = spWeb.CurrentUser.LoginName;
             try
