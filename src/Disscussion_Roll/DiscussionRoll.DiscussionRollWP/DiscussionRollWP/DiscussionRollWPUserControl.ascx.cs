@@ -148,7 +148,7 @@ namespace DiscussionRoll.DiscussionRollWP
 
         protected void repeater_ItemCommand( Object source,RepeaterCommandEventArgs e )
         {
-            Label lbFolderID;
+            Label lbValue;
             int folderID;
             string fileDirRef;
 
@@ -166,11 +166,11 @@ namespace DiscussionRoll.DiscussionRollWP
                     // this submits the post
                     //**********************************************
                     
-                    lbFolderID = (Label)e.Item.FindControl("lblFolderID");
-                    folderID = int.Parse(lbFolderID.Text);
+                    lbValue = (Label)e.Item.FindControl("lblFolderID");
+                    folderID = int.Parse(lbValue.Text);
 
-                    lbFolderID = (Label)e.Item.FindControl("lblFileDirRef");
-                    fileDirRef = lbFolderID.Text;
+                    lbValue = (Label)e.Item.FindControl("lblFileDirRef");
+                    fileDirRef = lbValue.Text;
 
                     TextBox txtReply = (TextBox)e.Item.FindControl("txtReply");
                     string body = txtReply.Text;
@@ -183,17 +183,17 @@ namespace DiscussionRoll.DiscussionRollWP
                     // this the delete headers
                     //**********************************************
                     
-                    lbFolderID = (Label)e.Item.FindControl("lblFolderID");
-                    folderID = int.Parse(lbFolderID.Text);
+                    lbValue = (Label)e.Item.FindControl("lblFolderID");
+                    folderID = int.Parse(lbValue.Text);
 
-                    lbFolderID = (Label)e.Item.FindControl("lblFileDirRef");
-                    fileDirRef = lbFolderID.Text;
+                    lbValue = (Label)e.Item.FindControl("lblFileDirRef");
+                    fileDirRef = lbValue.Text;
 
-                    lbFolderID = (Label)e.Item.FindControl("lblReplyID");
-                    int replyID = int.Parse(lbFolderID.Text);
+                    lbValue = (Label)e.Item.FindControl("lblReplyID");
+                    int replyID = int.Parse(lbValue.Text);
 
-                    lbFolderID = (Label)e.Item.FindControl("lblIsSubject");
-                    bool isSubject =bool.Parse( lbFolderID.Text);
+                    lbValue = (Label)e.Item.FindControl("lblIsSubject");
+                    bool isSubject =bool.Parse( lbValue.Text);
 
                     if(isSubject==false)
                         presenter.DeleteReplyDiscussion(fileDirRef, folderID, replyID);
@@ -205,20 +205,17 @@ namespace DiscussionRoll.DiscussionRollWP
                     //**********************************************
                     // this is the update reply
                     //**********************************************
-                    Label lbEditorName = (Label)e.Item.FindControl("lblPostedBy");
-                    string editor = lbEditorName.Text;
+                    lbValue = (Label)e.Item.FindControl("lblFolderID");
+                    folderID = int.Parse(lbValue.Text);
 
-                    lbFolderID = (Label)e.Item.FindControl("lblFolderID");
-                    folderID = int.Parse(lbFolderID.Text);
+                    lbValue = (Label)e.Item.FindControl("lblFileDirRef");
+                    fileDirRef = lbValue.Text;
 
-                    lbFolderID = (Label)e.Item.FindControl("lblFileDirRef");
-                    fileDirRef = lbFolderID.Text;
+                    lbValue = (Label)e.Item.FindControl("lblReplyID");
+                    replyID = int.Parse(lbValue.Text);
 
-                    lbFolderID = (Label)e.Item.FindControl("lblReplyID");
-                    replyID = int.Parse(lbFolderID.Text);
-
-                    lbFolderID = (Label)e.Item.FindControl("lblPostedBy");
-                    var nameEditor = lbFolderID.Text;
+                    lbValue = (Label)e.Item.FindControl("lblPostedBy");
+                    var nameEditor = lbValue.Text;
 
                     TextBox txbUpdateReply = (TextBox)e.Item.FindControl("txbUpdateReply");
                     string updatedBody = txbUpdateReply.Text;
